@@ -25,6 +25,6 @@ namespace SyvaLor.Models
         /// <summary>
         /// The status is compared as plain text, so values must match exactly.
         /// </summary>
-        public string Statut { get; set; } = "ouverte"; // "ouverte" | "fermee"
+        public string Statut { get; set; } = "ouverte"; // "ouverte" | "fermée"
     }
 }

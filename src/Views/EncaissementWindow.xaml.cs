@@ -145,22 +145,10 @@ public partial class EncaissementWindow : Window
     /// est le séparateur décimal et les autres sont des séparateurs de milliers ignorés.
     /// Une saisie illisible vaut 0.
     /// </summary>
-    private static decimal ParseDecimal(string s)
-    {
-        if (string.IsNullOrWhiteSpace(s)) return 0m;
-        string t = s.Replace(" ", "").Replace("\u00A0", "").Replace("\u202F", "");
-        // The last comma or point is the decimal separator and every earlier one is dropped, so
-        // "1.234,50" and "1,234.50" both give 1234.50, while "1,234" gives 1.234, not 1234.
-        int dernierSep = Math.Max(t.LastIndexOf(','), t.LastIndexOf('.'));
-        if (dernierSep >= 0)
-            t = t[..dernierSep].Replace(",", "").Replace(".", "") + "." + t[(dernierSep + 1)..];
-        // Unparseable input yields 0, which in cash mode shows the whole total as missing rather
-        // than throwing.
-        return decimal.TryParse(t, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : 0m;
-    }
+    private static decimal ParseDecimal(string s) => Montants.Parse(s);
 
     /// <summary>Format canonique des montants saisis — 0.00, le séparateur français n'y entre pas.</summary>
-    private static string FormatSaisie(decimal v) => v.ToString("0.00", CultureInfo.InvariantCulture);
+    private static string FormatSaisie(decimal v) => Montants.FormatSaisie(v);
 
     private void ModeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {

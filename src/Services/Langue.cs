@@ -1,0 +1,68 @@
+using System.Globalization;
+using System.Reflection;
+using SyvaLor.Data;
+namespace SyvaLor.Services;
+
+/// <summary>
+/// Textes de l'interface. Chaque langue a son fichier embarqué Langues/{cle}.txt, une ligne
+/// « CLE&lt;tabulation&gt;texte » par texte (« \n » y marque un retour à la ligne).
+/// </summary>
+public static class Langue
+{
+    public const string CleParametre = "langue";
+    public const string ParDefaut = "fr";
+
+    public static readonly (string Cle, string LibelleCle, string Drapeau)[] Disponibles =
+    {
+        ("fr", "M_LangueFrancais", "🇫🇷"),
+    };
+
+    private static readonly Dictionary<string, Dictionary<string, string>> Tables = new();
+
+    public static string Actuelle { get; private set; } = ParDefaut;
+
+    /// <summary>Applique la langue enregistrée dans les paramètres (au démarrage).</summary>
+    public static void Charger() => Appliquer(Repository.GetParametre(CleParametre) ?? ParDefaut);
+
+    public static void Enregistrer(string cle)
+    {
+        Repository.SetParametre(CleParametre, cle);
+        Appliquer(cle);
+    }
+
+    private static void Appliquer(string cle)
+    {
+        Actuelle = Disponibles.Any(l => l.Cle == cle) ? cle : ParDefaut;
+    }
+
+    /// <summary>
+    /// Le texte de la langue actuelle, mis en forme avec <paramref name="args"/> ; une clé inconnue
+    /// donne la clé elle-même.
+    /// </summary>
+    public static string T(string cle, params object?[] args)
+    {
+        string texte = Table(Actuelle).TryGetValue(cle, out var t) ? t : cle;
+        return args.Length == 0 ? texte : string.Format(CultureInfo.CurrentCulture, texte, args);
+    }
+
+    private static Dictionary<string, string> Table(string langue)
+    {
+        lock (Tables)
+        {
+            if (Tables.TryGetValue(langue, out var table)) return table;
+            table = new Dictionary<string, string>();
+            using var flux = Assembly.GetExecutingAssembly().GetManifestResourceStream($"SyvaLor.Langues.{langue}.txt");
+            if (flux != null)
+            {
+                using var lecteur = new StreamReader(flux);
+                while (lecteur.ReadLine() is { } ligne)
+                {
+                    int tab = ligne.IndexOf('\t');
+                    if (tab > 0 && !ligne.StartsWith('#'))
+                        table[ligne[..tab]] = ligne[(tab + 1)..].Replace("\\n", "\n");
+                }
+            }
+            return Tables[langue] = table;
+        }
+    }
+}
