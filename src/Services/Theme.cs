@@ -12,14 +12,14 @@ public static class Theme
     /// Each key must match a XAML file under Themes; the other two values are text keys for the
     /// name and description.
     /// </summary>
-    public static readonly (string Cle, string CleLibelle, string CleDescription)[] Disponibles =
+    public static readonly (string Cle, string LibelleCle, string EssaiCle)[] Disponibles =
     {
         ("BleuNuit", "M_ThemeBleuNuit", "M_ThemeBleuNuitDesc"),
         ("Ardoise", "M_ThemeArdoise", "M_ThemeArdoiseDesc"),
         ("Emeraude", "M_ThemeEmeraude", "M_ThemeEmeraudeDesc"),
         ("Clair", "M_ThemeClair", "M_ThemeClairDesc"),
     };
-    public static readonly (string Hex, string CleLibelle)[] AccentsProposes =
+    public static readonly (string Hex, string LibelleCle)[] AccentsProposes =
     {
         ("", "M_AccentTheme"),
         ("#2196F3", "M_AccentBleu"),
@@ -38,7 +38,7 @@ public static class Theme
     public static string ThemeActuel => Repository.GetParametre(CleTheme) ?? ThemeParDefaut;
     public static string AccentActuel => Repository.GetParametre(CleAccent) ?? "";
 
-    public static void Enregistrer(string cle, string accentHex)
+    public static void Enregistrer(string cle, string? accentHex)
     {
         Repository.SetParametre(CleTheme, cle);
         Repository.SetParametre(CleAccent, accentHex);
@@ -49,7 +49,7 @@ public static class Theme
     /// An unknown theme key falls back to the default theme; if neither loads, the current
     /// resources stay unchanged.
     /// </summary>
-    public static void Appliquer(string cle, string accentHex)
+    public static void Appliquer(string cle, string? accentHex)
     {
         var dictionnaire = Ouvrir(cle) ?? Ouvrir(ThemeParDefaut);
         if (dictionnaire == null) return;

@@ -12,8 +12,7 @@ namespace SyvaLor.Views
     /// <summary>
     /// Rapports et reporting : CA, ventes impayées, meilleurs produits et clients,
     /// répartition par mode de paiement.
-    /// S'appuie sur <see cref="Repository.GetRapportFinancier"/>, <see cref="Repository.GetTopProduitsCaisse"/>,
-    /// <see cref="Repository.GetTopProduitsInventaire"/> et <see cref="Repository.TopClients"/>.
+    /// S'appuie sur <see cref="Repository.GetRapport"/>.
     /// </summary>
     public partial class RapportsView : UserControl
     {
@@ -84,9 +83,8 @@ namespace SyvaLor.Views
 
         private void Charger()
         {
-            // All the reads below share the same period. Only this one and the best-customers list
-            // depend on the client filter.
-            var rapport = Repository.GetRapportFinancier(Iso(DebutPicker.SelectedDate), Iso(FinPicker.SelectedDate), ClientSelectionne);
+            // Every block below comes from this one read, for the same period and client filter.
+            var rapport = Repository.GetRapport(Iso(DebutPicker.SelectedDate), Iso(FinPicker.SelectedDate), ClientSelectionne);
 
             // On repart d'un état vide : si une lecture plante, aucun bloc n'apparaît à moitié rempli.
             VentesNombreBlock.Text = "—"; VentesCaHtBlock.Text = "—"; VentesCaTtcBlock.Text = "—"; VentesResteDuBlock.Text = "—";
@@ -98,26 +96,26 @@ namespace SyvaLor.Views
             MeilleursClientsCard.Visibility = Visibility.Collapsed;
             MeilleursClientsListe.ItemsSource = null;
 
-            VentesNombreBlock.Text = rapport.NombreVentes.ToString();
-            VentesCaHtBlock.Text = $"{rapport.CaHt:N2} MAD";
-            VentesCaTtcBlock.Text = $"{rapport.CaTtc:N2} MAD";
+            VentesNombreBlock.Text = rapport.NbVentes.ToString();
+            VentesCaHtBlock.Text = $"{rapport.VentesCaHt:N2} MAD";
+            VentesCaTtcBlock.Text = $"{rapport.VentesCaTtc:N2} MAD";
             VentesResteDuBlock.Text = $"{rapport.VentesResteDu:N2} MAD";
 
-            AchatsNombreBlock.Text = rapport.NombreAchats.ToString();
+            AchatsNombreBlock.Text = rapport.NbAchats.ToString();
             AchatsHtBlock.Text = $"{rapport.AchatsHt:N2} MAD";
             AchatsTtcBlock.Text = $"{rapport.AchatsTtc:N2} MAD";
 
-            CaisseNombreBlock.Text = rapport.NombreCaisses.ToString();
-            CaisseTotalBlock.Text = $"{rapport.CaisseTotal:N2} MAD";
+            CaisseNombreBlock.Text = rapport.NbTickets.ToString();
+            CaisseTotalBlock.Text = $"{rapport.CaisseTotalTtc:N2} MAD";
 
             // Répartition des encaissements et meilleures ventes de caisse par produit.
-            CaisseModesListe.ItemsSource = Repository.RepartitionParMode(Iso(DebutPicker.SelectedDate), Iso(FinPicker.SelectedDate), CaisseKind.Vente)
+            CaisseModesListe.ItemsSource = rapport.CaisseParMode
                 .Select(m => new
                 {
                     Mode = ModesPaiement.Libelle(m.Item1),
                     Montant = $"{m.Item2:N2} MAD"
                 });
-            TopProduitsCaisseListe.ItemsSource = Repository.GetTopProduitsCaisse(Iso(DebutPicker.SelectedDate), Iso(FinPicker.SelectedDate), 10)
+            TopProduitsCaisseListe.ItemsSource = rapport.TopProduitsCaisse
                 .Select(t => new
                 {
                     t.Nom,
@@ -127,7 +125,7 @@ namespace SyvaLor.Views
 
             // Uses the same row shape and template as the till ranking. Valeur1 is shown as a unit
             // count.
-            TopProduitsListe.ItemsSource = Repository.GetTopProduitsInventaire(Iso(DebutPicker.SelectedDate), Iso(FinPicker.SelectedDate), 10)
+            TopProduitsListe.ItemsSource = rapport.TopProduits
                 .Select(t => new
                 {
                     t.Nom,
@@ -140,7 +138,7 @@ namespace SyvaLor.Views
             // The card and its list are set together, so a hidden card never keeps a stale list.
             MeilleursClientsCard.Visibility = montrerMeilleursClients ? Visibility.Visible : Visibility.Collapsed;
             MeilleursClientsListe.ItemsSource = montrerMeilleursClients
-                ? Repository.TopClients(Iso(DebutPicker.SelectedDate), Iso(FinPicker.SelectedDate), 10)
+                ? rapport.MeilleursClients
                     .Select(t => new
                     {
                         t.Nom,

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using SyvaLor.Data;
 using SyvaLor.Models;
 using SyvaLor.Services;
-using SyvaLor.Services.PdfGenerator;
+using static SyvaLor.Services.PdfGenerator;
 
 namespace SyvaLor.Views.Controls;
 
