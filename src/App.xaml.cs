@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Threading;
 using SyvaLor.Data;
 using SyvaLor.Licensing;
@@ -19,6 +20,19 @@ public partial class App : Application
             MessageBox.Show(ev.Exception.Message, "SyvaLor", MessageBoxButton.OK, MessageBoxImage.Error);
             ev.Handled = true;
         };
+
+        // Chaque fenêtre prend les couleurs du thème, sauf celles qui ont les leurs, et le sens de
+        // lecture de la langue.
+        EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent, new RoutedEventHandler((source, _) =>
+        {
+            var fenetre = (Window)source;
+            if (fenetre.ReadLocalValue(Control.BackgroundProperty) == DependencyProperty.UnsetValue)
+            {
+                fenetre.SetResourceReference(Control.BackgroundProperty, "BrushSurface");
+                fenetre.SetResourceReference(Control.ForegroundProperty, "BrushText");
+            }
+            fenetre.FlowDirection = Langue.Sens;
+        }));
 
         Database.Initialize();
         LicenceManager.Initialize();

@@ -1,11 +1,14 @@
 using System.Globalization;
 using System.Reflection;
+using System.Windows;
 using SyvaLor.Data;
 namespace SyvaLor.Services;
 
 /// <summary>
 /// Textes de l'interface. Chaque langue a son fichier embarqué Langues/{cle}.txt, une ligne
-/// « CLE&lt;tabulation&gt;texte » par texte (« \n » y marque un retour à la ligne).
+/// « CLE&lt;tabulation&gt;texte » par texte (« \n » y marque un retour à la ligne). Appliquée, la
+/// langue met aussi ses textes dans les ressources de l'application, que les écrans lisent par
+/// {DynamicResource …} ; T, lui, fonctionne sans application WPF.
 /// </summary>
 public static class Langue
 {
@@ -15,11 +18,15 @@ public static class Langue
     public static readonly (string Cle, string LibelleCle, string Drapeau)[] Disponibles =
     {
         ("fr", "M_LangueFrancais", "🇫🇷"),
+        ("ar", "M_LangueArabe", "🇲🇦"),
     };
 
     private static readonly Dictionary<string, Dictionary<string, string>> Tables = new();
 
     public static string Actuelle { get; private set; } = ParDefaut;
+
+    /// <summary>Sens de lecture des fenêtres : de droite à gauche en arabe.</summary>
+    public static FlowDirection Sens => Actuelle == "ar" ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
 
     /// <summary>Applique la langue enregistrée dans les paramètres (au démarrage).</summary>
     public static void Charger() => Appliquer(Repository.GetParametre(CleParametre) ?? ParDefaut);
@@ -33,6 +40,9 @@ public static class Langue
     private static void Appliquer(string cle)
     {
         Actuelle = Disponibles.Any(l => l.Cle == cle) ? cle : ParDefaut;
+        var application = Application.Current;
+        foreach (var (cleTexte, texte) in Table(Actuelle)) application.Resources[cleTexte] = texte;
+        foreach (Window fenetre in application.Windows) fenetre.FlowDirection = Sens;
     }
 
     /// <summary>
