@@ -12,7 +12,7 @@ public static class Montants
     /// est le séparateur décimal et les autres sont des séparateurs de milliers ignorés.
     /// Une saisie illisible vaut 0.
     /// </summary>
-    public static decimal Parse(string s) => Lire(s, out var v) ? v : 0m;
+    public static decimal Parse(string? s) => Lire(s, out var v) ? v : 0m;
 
     /// <summary>Vrai quand la saisie contient un montant lisible.</summary>
     public static bool EstRenseigne(string s) => Lire(s, out _);

@@ -122,6 +122,8 @@ public partial class AchatEditorWindow : Window
     {
         if (e.Key == Key.Enter)
         {
+            // Handled keeps the same Enter from also pressing the default "Enregistrer" button.
+            e.Handled = true;
             OuvrirPicker();
         }
     }

@@ -73,5 +73,7 @@ public partial class ProduitsView : UserControl
         if (win.ShowDialog() != true) return;
         ChargerCategories();   // une catégorie nouvellement créée doit apparaître en filtre
         Charger();
+        // Un produit de plus change le quota d'essai affiché dans la fenêtre principale.
+        if (Window.GetWindow(this) is MainWindow main) main.RafraichirLicence();
     }
 }

@@ -404,8 +404,7 @@ public partial class SocieteView : UserControl
             FormeJuridique = string.IsNullOrWhiteSpace(FormeJuridiqueBox.Text) ? "Auto-entrepreneur" : FormeJuridiqueBox.Text,
             Ice = Vide(IceBox.Text), IfFiscal = Vide(IfBox.Text), Rc = Vide(RcBox.Text),
             RcVille = Vide(RcVilleBox.Text), Patente = Vide(PatenteBox.Text), Cnss = Vide(CnssBox.Text),
-            Capital = decimal.TryParse(CapitalBox.Text, System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.InvariantCulture, out var cap) ? cap : null,
+            Capital = Montants.EstRenseigne(CapitalBox.Text) ? Montants.Parse(CapitalBox.Text) : null,
             Adresse = Vide(AdresseBox.Text), Ville = Vide(VilleBox.Text),
             Telephone = Vide(TelephoneBox.Text), Email = Vide(EmailBox.Text), Rib = Vide(RibBox.Text),
             LogoPath = _logoPath

@@ -111,14 +111,9 @@ public partial class VenteEditorWindow : Window
     }
 
     /// <summary>
-    /// Convertit une saisie numérique en decimal (InvariantCulture, 0 si illisible).
+    /// Convertit une saisie numérique en decimal, virgule ou point décimal (0 si illisible).
     /// </summary>
-    private static decimal ParseDecimal(string? s)
-    {
-        // NumberStyles.Any with InvariantCulture: "12.5" parses as 12.5; text that does not parse,
-        // including empty, yields 0.
-        return decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : 0m;
-    }
+    private static decimal ParseDecimal(string? s) => Montants.Parse(s);
 
     /// <summary>
     /// Initialise la combo client avec toute la liste et sélectionne le client du
@@ -180,7 +175,10 @@ public partial class VenteEditorWindow : Window
 
     private void RechercheProduit_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter) OuvrirPicker();
+        if (e.Key != Key.Enter) return;
+        // Handled keeps the same Enter from also pressing the default "Enregistrer" button.
+        e.Handled = true;
+        OuvrirPicker();
     }
 
     private void OuvrirPicker()
