@@ -39,6 +39,9 @@ public class AchatsTests : Base
         // Une commande ne touche pas au stock, ni la facture brouillon qui en découle.
         Assert.Equal(0m, Stock(p.Id));
 
+        Assert.Equal(new[] { fa.Numero }, Repository.ListAchats(type: "facture_achat").Select(a => a.Numero));
+        Assert.Equal((1, 1), (Repository.CompterAchatsParType()["bc"], Repository.CompterAchatsParType()["facture_achat"]));
+
         // Facture de vente et facture d'achat ont chacune leur préfixe.
         var fv = Repository.CreerVente(NouvelleVente("facture", "validé", Ligne(p, 1)));
         Assert.StartsWith("FAC-", fv.Numero);

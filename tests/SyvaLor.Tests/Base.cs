@@ -57,5 +57,15 @@ public abstract class Base
         Type = type, Statut = statut, DateDocument = DateTime.Now.ToString("yyyy-MM-dd"), Lignes = lignes.ToList(),
     };
 
+    protected static object? Scalaire(string sql, int produitId)
+    {
+        using var conn = Database.GetConnection();
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = sql;
+        cmd.Parameters.AddWithValue("$p", produitId);
+        return cmd.ExecuteScalar();
+    }
+
     protected static decimal Stock(int produitId) => Repository.ListProduits().Single(p => p.Id == produitId).StockTotal;
 }

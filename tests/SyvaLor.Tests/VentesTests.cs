@@ -24,12 +24,35 @@ public class VentesTests : Base
     }
 
     [Fact]
+    public void Liste_FiltresEtComptesParType()
+    {
+        Repository.SaveClient(new Client { Nom = "Riad" });
+        int riad = Repository.ListClients().Single().Id;
+        var p = NouveauProduit("Bol", 10m);
+        var facture = NouvelleVente("facture", "validé", Ligne(p, 1));
+        facture.ClientId = riad;
+        Repository.CreerVente(facture);
+        Repository.CreerVente(NouvelleVente("devis", "brouillon", Ligne(p, 1)));
+        Repository.CreerVente(NouvelleVente("devis", "validé", Ligne(p, 2)));
+
+        Assert.Equal(2, Repository.ListVentes(type: "devis").Count);
+        Assert.Equal("Riad", Assert.Single(Repository.ListVentes(q: "riad")).ClientNom);
+        Assert.Single(Repository.ListVentes(type: "devis", statut: "brouillon"));
+        Assert.Empty(Repository.ListVentes(dateFin: "2000-01-01"));
+        var comptes = Repository.CompterVentesParType(statut: "validé");
+        Assert.Equal((1, 1), (comptes["facture"], comptes["devis"]));
+    }
+
+    [Fact]
     public void BonDeLivraison_SortDuStockUneSeuleLigneParProduit()
     {
         var p = NouveauProduit("Lampe");
         var bl = Repository.CreerVente(NouvelleVente("bl", "validé", Ligne(p, 2)));
         Repository.CreerVente(NouvelleVente("bl", "validé", Ligne(p, 1)));
         Assert.Equal(-3m, Stock(p.Id));
+        // Le stock d'avant de chaque mouvement est lu sur l'unique ligne du produit.
+        Assert.Equal(1L, Scalaire("SELECT COUNT(*) FROM stock WHERE produit_id=$p", p.Id));
+        Assert.Equal(-2L, Scalaire("SELECT stock_avant FROM stock_mouvements WHERE produit_id=$p ORDER BY id DESC LIMIT 1", p.Id));
 
         // Modifier le BL remet l'ancienne quantité puis sort la nouvelle.
         var lu = Repository.GetVente(bl.Id)!;
