@@ -35,6 +35,7 @@ public class CourbeGraphique : GraphiqueBase
         Point Position(int i) => new(MargeGauche + pas * i, MargeHaut + hauteur - (double)(Points[i].Valeur / max) * hauteur);
 
         var couleur = PaletteGraphique.Couleur(0);
+        var pinceau = PaletteGraphique.Pinceau(0);
         var ligne = new StreamGeometry();
         var aire = new StreamGeometry();
         using (var c = ligne.Open())
@@ -51,11 +52,11 @@ public class CourbeGraphique : GraphiqueBase
             a.LineTo(new Point(Position(Points.Count - 1).X, MargeHaut + hauteur), false, false);
         }
         dc.DrawGeometry(new SolidColorBrush(Color.FromArgb(40, couleur.R, couleur.G, couleur.B)), null, aire);
-        dc.DrawGeometry(null, new Pen(PaletteGraphique.Pinceau(0), 2), ligne);
+        dc.DrawGeometry(null, new Pen(pinceau, 2), ligne);
 
         for (int i = 0; i < Points.Count; i++)
         {
-            dc.DrawEllipse(PaletteGraphique.Pinceau(0), null, Position(i), 3, 3);
+            dc.DrawEllipse(pinceau, null, Position(i), 3, 3);
             // One day label in two keeps 14 labels readable; the last day is always named.
             if (i % 2 != (Points.Count - 1) % 2) continue;
             var jour = Formater(Points[i].Libelle, 10, Texte);
