@@ -101,7 +101,7 @@ public partial class MainWindow : Window
         LicenceBlock.Text = !statut.Valide ? Langue.T("M_BarreLicenceBloquee")
             : statut.EnEssai ? Langue.T("M_BarreLicenceEssai", statut.JoursRestants, statut.DocumentsRestants, statut.ProduitsRestants)
             : Langue.T("M_LicenceActivee");
-        LicenceBlock.Foreground = (Brush)FindResource(
+        LicenceBlock.SetResourceReference(TextBlock.ForegroundProperty,
             !statut.Valide ? "BrushDanger" : statut.EnEssai ? "BrushWarning" : "BrushSuccess");
     }
 

@@ -10,9 +10,13 @@ public static class ImagesProduits
 {
     public static string Dossier => Path.Combine(Path.GetDirectoryName(Database.DbPath)!, "images");
 
-    /// <summary>Copie l'image choisie sous un nom unique et renvoie ce nom, à enregistrer en base.</summary>
+    /// <summary>
+    /// Copie l'image choisie sous un nom unique et renvoie ce nom, à enregistrer en base ; un fichier
+    /// qui ne se décode pas comme une image lève une exception et n'est pas copié.
+    /// </summary>
     public static string Enregistrer(string cheminSource)
     {
+        _ = BitmapDecoder.Create(new Uri(Path.GetFullPath(cheminSource)), BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
         Directory.CreateDirectory(Dossier);
         string nom = Guid.NewGuid().ToString("N") + Path.GetExtension(cheminSource).ToLowerInvariant();
         File.Copy(cheminSource, Path.Combine(Dossier, nom));

@@ -55,6 +55,9 @@ public static class Langue
         return args.Length == 0 ? texte : string.Format(CultureInfo.CurrentCulture, texte, args);
     }
 
+    /// <summary>Le texte français, quelle que soit la langue : le ticket s'imprime en Latin-1.</summary>
+    public static string Francais(string cle) => Table(ParDefaut).GetValueOrDefault(cle, cle);
+
     private static Dictionary<string, string> Table(string langue)
     {
         lock (Tables)

@@ -180,7 +180,7 @@ public static class TicketEscPos
         Taille(0x00);
         Align(0);
         Texte();
-        Texte(Deux("N°", ticket.Numero.Length > 0 ? ticket.Numero : Langue.T("M_NumeroAAttribuer"), largeur));
+        Texte(Deux("N°", ticket.Numero.Length > 0 ? ticket.Numero : Langue.Francais("M_NumeroAAttribuer"), largeur));
         Texte(Deux("Date", FormatDateHeure(ticket.DateDocument), largeur));
         // 12 characters are left for the label and the gap in front of the name.
         if (Session.EstConnecte) Texte(Deux("Caissier", Tronquer(Session.Utilisateur.Nom, largeur - 12), largeur));
@@ -214,7 +214,7 @@ public static class TicketEscPos
         if (paiement != null)
         {
             Entete("Règlement");
-            Texte(Deux(ModesPaiement.Libelle(paiement.Mode), Nombre(paiement.Montant), largeur));
+            Texte(Deux(Langue.Francais(ModesPaiement.CleDe(paiement.Mode)), Nombre(paiement.Montant), largeur));
             if (rendu > 0)
             {
                 // What was handed over is the amount paid plus the change.

@@ -21,7 +21,12 @@ public class ParametresTests : Base
     {
         Repository.SaveSociete(new Societe { Nom = "Dar Bois", Telephone = "0528" });
         var reglages = new TicketEscPos.Reglages { Largeur = 32, PiedDePage = "À bientôt", Accents = false };
-        var lignes = TicketEscPos.Apercu(reglages).Split('\n');
+        // The ticket prints in French even when the screens are in Arabic.
+        var langue = typeof(Langue).GetProperty(nameof(Langue.Actuelle))!;
+        langue.SetValue(null, "ar");
+        string[] lignes;
+        try { lignes = TicketEscPos.Apercu(reglages).Split('\n'); }
+        finally { langue.SetValue(null, Langue.ParDefaut); }
 
         Assert.Contains("TICKET DE CAISSE", lignes);
         Assert.Contains("Dar Bois", lignes);

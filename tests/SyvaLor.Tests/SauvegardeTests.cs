@@ -10,10 +10,10 @@ public class SauvegardeTests : Base
     [Fact]
     public void Sauvegarde_PuisRestauration_RetrouveDonneesEtImages()
     {
-        string source = Path.Combine(Path.GetTempPath(), "logo-test.png");
-        File.WriteAllBytes(source, new byte[] { 0x89, 0x50, 0x4E, 0x47 });
-        string logo = ImagesProduits.Enregistrer(source);
-        Assert.True(File.Exists(ImagesProduits.CheminComplet(logo)));
+        // Enregistrer decodes with WPF, which does not run here: the picture is put in place directly.
+        string logo = "logo-test.png";
+        Directory.CreateDirectory(ImagesProduits.Dossier);
+        File.WriteAllBytes(ImagesProduits.CheminComplet(logo)!, new byte[] { 0x89, 0x50, 0x4E, 0x47 });
         Repository.SaveSociete(new Societe { Nom = "Avant", LogoPath = logo });
 
         string archive = Path.Combine(Path.GetTempPath(), Sauvegarde.NomFichierPropose());
