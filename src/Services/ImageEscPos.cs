@@ -14,10 +14,7 @@ public static class ImageEscPos
         var chemin = ImagesProduits.CheminComplet(logo);
         if (chemin == null || !File.Exists(chemin)) return null;
         BitmapSource source;
-        try
-        {
-            source = BitmapDecoder.Create(new Uri(chemin), BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
-        }
+        try { source = ImagesProduits.Decoder(chemin); }
         catch { return null; }
 
         double echelle = Math.Min(1.0, Math.Min(

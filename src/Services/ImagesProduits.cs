@@ -16,12 +16,16 @@ public static class ImagesProduits
     /// </summary>
     public static string Enregistrer(string cheminSource)
     {
-        _ = BitmapDecoder.Create(new Uri(Path.GetFullPath(cheminSource)), BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
+        _ = Decoder(Path.GetFullPath(cheminSource));
         Directory.CreateDirectory(Dossier);
         string nom = Guid.NewGuid().ToString("N") + Path.GetExtension(cheminSource).ToLowerInvariant();
         File.Copy(cheminSource, Path.Combine(Dossier, nom));
         return nom;
     }
+
+    /// <summary>La première image du fichier, lue en entier ; un fichier qui n'est pas une image lève une exception.</summary>
+    public static BitmapSource Decoder(string chemin)
+        => BitmapDecoder.Create(new Uri(chemin), BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
 
     public static string? CheminComplet(string? nomFichier)
         => string.IsNullOrWhiteSpace(nomFichier) ? null : Path.Combine(Dossier, nomFichier);
