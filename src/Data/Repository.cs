@@ -563,9 +563,10 @@ public static class Repository
         {
             using var caisseCmd = conn.CreateCommand();
             caisseCmd.Transaction = tx;
+            // last_insert_rowid() est l'id du règlement inséré plus haut sur cette connexion.
             caisseCmd.CommandText = """
-                INSERT INTO caisse_mouvements (session_id,type,montant,motif,vente_id)
-                VALUES ($sid,'entree',$montant,$motif,$vid)
+                INSERT INTO caisse_mouvements (session_id,type,montant,motif,vente_id,paiement_id)
+                VALUES ($sid,'entree',$montant,$motif,$vid,last_insert_rowid())
                 """;
             caisseCmd.Parameters.AddWithValue("$sid", sessionCaisseId.Value);
             caisseCmd.Parameters.AddWithValue("$montant", paiement.Montant);
@@ -632,9 +633,10 @@ public static class Repository
             {
                 using var caisseCmd = conn.CreateCommand();
                 caisseCmd.Transaction = tx;
+                // last_insert_rowid() est l'id du règlement inséré plus haut sur cette connexion.
                 caisseCmd.CommandText = """
-                    INSERT INTO caisse_mouvements (session_id,type,montant,motif,vente_id)
-                    VALUES ($sid,'entree',$montant,$motif,$vid)
+                    INSERT INTO caisse_mouvements (session_id,type,montant,motif,vente_id,paiement_id)
+                    VALUES ($sid,'entree',$montant,$motif,$vid,last_insert_rowid())
                     """;
                 caisseCmd.Parameters.AddWithValue("$sid", sessionId.Value);
                 caisseCmd.Parameters.AddWithValue("$montant", paiement.Montant);
@@ -673,8 +675,7 @@ public static class Repository
         using (var delCmd = conn.CreateCommand())
         {
             delCmd.Transaction = tx;
-            delCmd.CommandText = "DELETE FROM caisse_mouvements WHERE vente_id=$vid AND montant=(SELECT montant FROM paiements WHERE id=$id)";
-            delCmd.Parameters.AddWithValue("$vid", venteId);
+            delCmd.CommandText = "DELETE FROM caisse_mouvements WHERE paiement_id=$id";
             delCmd.Parameters.AddWithValue("$id", paiementId);
             delCmd.ExecuteNonQuery();
         }

@@ -217,6 +217,8 @@ CREATE TABLE IF NOT EXISTS caisse_mouvements (
     montant NUMERIC NOT NULL,
     motif TEXT,
     vente_id INTEGER REFERENCES ventes(id),
+    -- Le règlement qui a fait entrer ce montant : le supprimer retire ce seul mouvement.
+    paiement_id INTEGER REFERENCES paiements(id),
     date_mouvement TEXT NOT NULL DEFAULT (datetime('now','localtime'))
 );
 

@@ -82,18 +82,26 @@ public class VentesTests : Base
     [Fact]
     public void Reglements_PartielPuisPayePuisSuppression()
     {
-        ConnecterAdmin();
+        var admin = ConnecterAdmin();
+        Repository.OuvrirCaisse(admin.Id, 0m);
+        int session = Repository.GetSessionActive()!.Id;
         var p = NouveauProduit("Armoire", 1000m);
         var f = Repository.CreerVente(NouvelleVente("facture", "validé", Ligne(p, 1)));
 
         Assert.Equal((400m, "partiel"), Repository.EnregistrerReglement(f.Id,
             new Paiement { Mode = "chèque", Montant = 400m, DatePaiement = "2026-01-05", NumeroPiece = "C-1" }));
+        Assert.Equal((800m, "partiel"), Repository.EnregistrerReglement(f.Id,
+            new Paiement { Mode = "espèces", Montant = 400m, DatePaiement = "2026-01-06" }));
         Assert.Equal((1200m, "payé"), Repository.EnregistrerReglement(f.Id,
-            new Paiement { Mode = "espèces", Montant = 800m, DatePaiement = "2026-01-06" }));
+            new Paiement { Mode = "espèces", Montant = 400m, DatePaiement = "2026-01-07" }));
 
         var reglements = Repository.ListReglements(f.Id);
-        Assert.Equal(2, reglements.Count);
-        Assert.Equal((400m, "partiel"), Repository.SupprimerReglement(reglements.Single(r => r.Mode == "espèces").Id));
-        Assert.Equal((0m, "validé"), Repository.SupprimerReglement(reglements.Single(r => r.Mode == "chèque").Id));
+        Assert.Equal(3, reglements.Count);
+        // Chaque suppression ne retire que le mouvement de caisse de son propre règlement.
+        Assert.Equal((800m, "partiel"), Repository.SupprimerReglement(reglements.Single(r => r.Mode == "chèque").Id));
+        Assert.Equal(800m, Repository.GetEncaissementsSession(session));
+        Assert.Equal((400m, "partiel"), Repository.SupprimerReglement(reglements.First(r => r.Mode == "espèces").Id));
+        Assert.Equal(400m, Repository.GetEncaissementsSession(session));
+        Assert.Equal((0m, "validé"), Repository.SupprimerReglement(reglements.Last().Id));
     }
 }
