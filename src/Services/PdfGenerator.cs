@@ -106,7 +106,7 @@ public static class PdfGenerator
             double yDoc = y, xTexte = Marge;
             // The logo is optional. If it is missing or unreadable, the text simply starts at the
             // margin.
-            var logoPdf = ChargerLogoPdf(societe.LogoPath);
+            using var logoPdf = ChargerLogoPdf(societe.LogoPath);
             if (logoPdf != null)
             {
                 // The logo is scaled to fit a 54-point square and keeps its aspect ratio. Example:
@@ -162,7 +162,7 @@ public static class PdfGenerator
             // column appears at the same index in all three. Adding a column means changing all
             // three places together.
             var entetes = new List<string> { "Réf", "Désignation", "Qté", "P.U. HT" };
-            var poids = new List<double> { 0.10, 0.34, 0.08, 0.12 };
+            var poids = new List<double> { 0.10, 0.32, 0.08, 0.12 };
             if (data.AfficherRemise) { entetes.Add("Rem. %"); poids.Add(0.08); }
             entetes.Add("Total HT"); poids.Add(0.12);
             entetes.Add("TVA %"); poids.Add(0.08);
