@@ -132,7 +132,8 @@ public partial class EncaissementWindow : Window
 
         // The preview records the sale total as the amount paid, not the cash received; the cash
         // received only appears through the change.
-        var paiement = new Paiement { Mode = ModeSelectionne, Montant = _total, NumeroPiece = Vide(PieceBox.Text) };
+        bool piece = PanelPiece.Visibility == Visibility.Visible;
+        var paiement = new Paiement { Mode = ModeSelectionne, Montant = _total, NumeroPiece = piece ? Vide(PieceBox.Text) : null };
         // Negative change is clamped to 0 so the preview never prints a negative amount while the
         // cashier is still typing.
         ApercuBlock.Text = TicketEscPos.Apercu(_ticket, paiement, Math.Max(0, Rendu), _reglages);
@@ -235,13 +236,15 @@ public partial class EncaissementWindow : Window
         // on the button's disabled state.
         if (!ValiderBtn.IsEnabled) return;
 
+        // The document fields are kept only while the chosen mode shows them.
+        bool piece = PanelPiece.Visibility == Visibility.Visible;
         Paiement = new Paiement
         {
             Mode = ModeSelectionne,
             Montant = _total,
-            NumeroPiece = Vide(PieceBox.Text),
-            Banque = Vide(BanqueBox.Text),
-            DateEcheance = EcheancePicker.SelectedDate?.ToString("yyyy-MM-dd"),
+            NumeroPiece = piece ? Vide(PieceBox.Text) : null,
+            Banque = piece ? Vide(BanqueBox.Text) : null,
+            DateEcheance = piece ? EcheancePicker.SelectedDate?.ToString("yyyy-MM-dd") : null,
         };
         DialogResult = true;
         Close();

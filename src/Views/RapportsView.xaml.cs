@@ -83,9 +83,6 @@ namespace SyvaLor.Views
 
         private void Charger()
         {
-            // Every block below comes from this one read, for the same period and client filter.
-            var rapport = Repository.GetRapport(Iso(DebutPicker.SelectedDate), Iso(FinPicker.SelectedDate), ClientSelectionne);
-
             // On repart d'un état vide : si une lecture plante, aucun bloc n'apparaît à moitié rempli.
             VentesNombreBlock.Text = "—"; VentesCaHtBlock.Text = "—"; VentesCaTtcBlock.Text = "—"; VentesResteDuBlock.Text = "—";
             AchatsNombreBlock.Text = "—"; AchatsHtBlock.Text = "—"; AchatsTtcBlock.Text = "—";
@@ -95,6 +92,9 @@ namespace SyvaLor.Views
             TopProduitsListe.ItemsSource = null;
             MeilleursClientsCard.Visibility = Visibility.Collapsed;
             MeilleursClientsListe.ItemsSource = null;
+
+            // Every block below comes from this one read, for the same period and client filter.
+            var rapport = Repository.GetRapport(Iso(DebutPicker.SelectedDate), Iso(FinPicker.SelectedDate), ClientSelectionne);
 
             VentesNombreBlock.Text = rapport.NbVentes.ToString();
             VentesCaHtBlock.Text = $"{rapport.VentesCaHt:N2} MAD";

@@ -142,6 +142,8 @@ namespace SyvaLor.Views
                 return;
             }
 
+            // The document fields are kept only while the chosen mode shows them.
+            bool detail = PanelPiece.Visibility == Visibility.Visible;
             try
             {
                 Repository.EnregistrerReglement(_venteId, new Paiement
@@ -149,9 +151,9 @@ namespace SyvaLor.Views
                     Mode = (ModeCombo.SelectedItem as Libelles.Option)?.Code ?? "espèces",
                     Montant = montant,
                     DatePaiement = DatePicker.SelectedDate?.ToString("yyyy-MM-dd") ?? DateTime.Today.ToString("yyyy-MM-dd"),
-                    NumeroPiece = Vide(PieceBox.Text),
-                    Banque = Vide(BanqueBox.Text),
-                    DateEcheance = EcheancePicker.SelectedDate?.ToString("yyyy-MM-dd")
+                    NumeroPiece = detail ? Vide(PieceBox.Text) : null,
+                    Banque = detail ? Vide(BanqueBox.Text) : null,
+                    DateEcheance = detail ? EcheancePicker.SelectedDate?.ToString("yyyy-MM-dd") : null
                 });
             }
             catch (Exception ex)

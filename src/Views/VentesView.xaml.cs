@@ -104,6 +104,7 @@ public partial class VentesView : UserControl
         Recherche.Text = "";
         ClientCombo.SelectedIndex = 0;
         StatutCombo.SelectedIndex = 0;
+        ImpayesCheck.IsChecked = false;
         DebutPicker.SelectedDate = null;
         FinPicker.SelectedDate = null;
         _initialise = true;
