@@ -688,15 +688,15 @@ public static class Repository
             delP.ExecuteNonQuery();
         }
 
-        using (var r = conn.CreateCommand())
+        using (var cmd = conn.CreateCommand())
         {
-            r.Transaction = tx;
-            r.CommandText = "SELECT total_ttc, statut FROM ventes WHERE id=$id";
-            r.Parameters.AddWithValue("$id", venteId);
-            using var rd = r.ExecuteReader();
-            rd.Read();
-            totalTtc = D(rd.GetValue(0));
-            statutActuel = rd.GetString(1);
+            cmd.Transaction = tx;
+            cmd.CommandText = "SELECT total_ttc, statut FROM ventes WHERE id=$id";
+            cmd.Parameters.AddWithValue("$id", venteId);
+            using var r = cmd.ExecuteReader();
+            r.Read();
+            totalTtc = D(r.GetValue(0));
+            statutActuel = r.GetString(1);
         }
 
         var (montantPaye, statut) = RecalculerReglement(conn, tx, venteId, totalTtc, statutActuel);
@@ -896,7 +896,7 @@ public static class Repository
         }
 
         // 5. Inserer les nouvelles lignes et calculer les totaux
-        bool impactstock = (vente.Type == "bl" || vente.Type == "ticket") && vente.Statut != "brouillon" && Services.GestionStock.Active;
+        bool impactStock = (vente.Type == "bl" || vente.Type == "ticket") && vente.Statut != "brouillon" && Services.GestionStock.Active;
         decimal htTotal = 0, tvaTotal = 0, ttcTotal = 0;
         int ordre = 0;
 
@@ -931,7 +931,7 @@ public static class Repository
 
             htTotal += netHt; tvaTotal += lTva; ttcTotal += lTtc;
 
-            if (ligne.ProduitId.HasValue && impactstock)
+            if (ligne.ProduitId.HasValue && impactStock)
                 MouvementStock(conn, tx, ligne.ProduitId.Value, depotId, "sortie", ligne.Quantite, vente.Numero);
         }
 
@@ -1567,12 +1567,12 @@ public static class Repository
         conn.Open();
         var stats = new DashboardStats();
 
-        string debutJour = DateTime.Now.ToString("yyyy-MM-dd");
+        string aujourdhui = DateTime.Now.ToString("yyyy-MM-dd");
         string debutMois = DateTime.Now.ToString("yyyy-MM") + "-01";
 
         stats.CaJour = ExecuteScalar(conn,
             "SELECT COALESCE(SUM(total_ttc),0) FROM ventes WHERE type IN ('facture','ticket') AND date_document=$d AND statut!='annulé'",
-            ("$d", debutJour));
+            ("$d", aujourdhui));
         stats.CaMois = ExecuteScalar(conn,
             "SELECT COALESCE(SUM(total_ttc),0) FROM ventes WHERE type IN ('facture','ticket') AND date_document>=$d AND statut!='annulé'",
             ("$d", debutMois));
@@ -1586,7 +1586,7 @@ public static class Repository
         using (var cmd = conn.CreateCommand())
         {
             cmd.CommandText = "SELECT COUNT(*) FROM paiements WHERE mode IN ('chèque','effet') AND statut_piece='en_attente' AND date_echeance=$d";
-            cmd.Parameters.AddWithValue("$d", debutJour);
+            cmd.Parameters.AddWithValue("$d", aujourdhui);
             stats.ChequesAujourdhui = Convert.ToInt32(cmd.ExecuteScalar());
         }
 
@@ -1655,10 +1655,10 @@ public static class Repository
         }
 
         var debutMoisPrecedent = DateTime.Today.AddMonths(-1).ToString("yyyy-MM") + "-01";
-        var finMoisPrecedent = DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd");
+        var memeJourMoisPrecedent = DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd");
         stats.CaMoisPrecedent = ExecuteScalar(conn,
             "SELECT COALESCE(SUM(total_ttc),0) FROM ventes WHERE type IN ('facture','ticket') AND date_document BETWEEN $a AND $b AND statut!='annulé'",
-            ("$a", debutMoisPrecedent), ("$b", finMoisPrecedent));
+            ("$a", debutMoisPrecedent), ("$b", memeJourMoisPrecedent));
 
         return stats;
     }
@@ -1679,8 +1679,8 @@ public static class Repository
     /// </summary>
     public static RapportData GetRapport(string? dateDebut, string? dateFin, int? clientId)
     {
-        // Déclare $d1/$d2 seulement pour les filtres réellement présents dans le SQL,
-        // sinon SQLite lève "an SQL statement parameter was not provided".
+        // Déclare $d1/$d2 seulement pour les dates données : une valeur null ferait lever
+        // « Value must be set. ».
         void AjouterDates(SqliteCommand cmd)
         {
             if (dateDebut != null) cmd.Parameters.AddWithValue("$d1", dateDebut);
@@ -1696,7 +1696,7 @@ public static class Repository
         {
             cmd.CommandText = "SELECT COUNT(*), COALESCE(SUM(total_ht),0), COALESCE(SUM(total_ttc),0) "
                             + "FROM ventes WHERE type IN ('facture','ticket') AND statut!='annulé'"
-                            + En("date_document", dateDebut, dateFin)
+                            + FiltrePeriode("date_document", dateDebut, dateFin)
                             + (clientId == null ? "" : " AND client_id=$cid");
             AjouterDates(cmd);
             if (clientId != null) cmd.Parameters.AddWithValue("$cid", clientId.Value);
@@ -1714,7 +1714,7 @@ public static class Repository
             // Reste dû TTC sur factures, BL et avoirs non annulés, pas sur les tickets.
             cmd.CommandText = "SELECT COALESCE(SUM(total_ttc - montant_paye),0) FROM ventes "
                             + "WHERE type IN ('facture','bl','avoir') AND statut!='annulé'"
-                            + En("date_document", dateDebut, dateFin)
+                            + FiltrePeriode("date_document", dateDebut, dateFin)
                             + (clientId == null ? "" : " AND client_id=$cid");
             AjouterDates(cmd);
             if (clientId != null) cmd.Parameters.AddWithValue("$cid", clientId.Value);
@@ -1725,7 +1725,7 @@ public static class Repository
         {
             cmd.CommandText = "SELECT COUNT(*), COALESCE(SUM(total_ht),0), COALESCE(SUM(total_ttc),0) "
                             + "FROM achats WHERE type='facture_achat' AND statut!='annulé'"
-                            + En("date_document", dateDebut, dateFin);
+                            + FiltrePeriode("date_document", dateDebut, dateFin);
             AjouterDates(cmd);
             using var rd = cmd.ExecuteReader();
             if (rd.Read())
@@ -1740,7 +1740,7 @@ public static class Repository
         {
             cmd.CommandText = "SELECT COUNT(*), COALESCE(SUM(total_ttc),0) FROM ventes "
                             + "WHERE type='ticket' AND statut!='annulé'"
-                            + En("date_document", dateDebut, dateFin)
+                            + FiltrePeriode("date_document", dateDebut, dateFin)
                             + (clientId == null ? "" : " AND client_id=$cid");
             AjouterDates(cmd);
             if (clientId != null) cmd.Parameters.AddWithValue("$cid", clientId.Value);
@@ -1757,7 +1757,7 @@ public static class Repository
             cmd.CommandText = "SELECT p.mode, COALESCE(SUM(p.montant),0) FROM paiements p "
                             + "JOIN ventes v ON v.id = p.vente_id "
                             + "WHERE p.sens='reçu' AND v.type='ticket'"
-                            + En("p.date_paiement", dateDebut, dateFin)
+                            + FiltrePeriode("p.date_paiement", dateDebut, dateFin)
                             + (clientId == null ? "" : " AND v.client_id=$cid")
                             + " GROUP BY p.mode ORDER BY SUM(p.montant) DESC";
             AjouterDates(cmd);
@@ -1773,7 +1773,7 @@ public static class Repository
                 SELECT p.nom, SUM(vl.quantite), SUM(vl.total_ttc)
                 FROM vente_lignes vl JOIN produits p ON p.id=vl.produit_id JOIN ventes v ON v.id=vl.vente_id
                 WHERE v.type IN ('facture','ticket') AND v.statut!='annulé'
-                """ + En("v.date_document", dateDebut, dateFin)
+                """ + FiltrePeriode("v.date_document", dateDebut, dateFin)
                    + (clientId == null ? "" : " AND v.client_id=$cid")
                    + " GROUP BY p.id ORDER BY SUM(vl.total_ttc) DESC LIMIT 10";
             AjouterDates(cmd);
@@ -1789,7 +1789,7 @@ public static class Repository
                 SELECT p.nom, SUM(vl.quantite), SUM(vl.total_ttc)
                 FROM vente_lignes vl JOIN produits p ON p.id=vl.produit_id JOIN ventes v ON v.id=vl.vente_id
                 WHERE v.type='ticket' AND v.statut!='annulé'
-                """ + En("v.date_document", dateDebut, dateFin)
+                """ + FiltrePeriode("v.date_document", dateDebut, dateFin)
                    + (clientId == null ? "" : " AND v.client_id=$cid")
                    + " GROUP BY p.id ORDER BY SUM(vl.total_ttc) DESC LIMIT 10";
             AjouterDates(cmd);
@@ -1806,7 +1806,7 @@ public static class Repository
             cmd.CommandText = "SELECT c.nom, COUNT(v.id), SUM(v.total_ttc) FROM ventes v "
                             + "JOIN clients c ON c.id=v.client_id "
                             + "WHERE v.type IN ('facture','ticket') AND v.statut!='annulé'"
-                            + En("v.date_document", dateDebut, dateFin)
+                            + FiltrePeriode("v.date_document", dateDebut, dateFin)
                             + " GROUP BY c.id ORDER BY SUM(v.total_ttc) DESC LIMIT 10";
             AjouterDates(cmd);
             using var rd = cmd.ExecuteReader();
@@ -1818,7 +1818,7 @@ public static class Repository
     }
 
     /// <summary>Morceau de WHERE sur une date ; l'appelant ajoute le paramètre correspondant.</summary>
-    internal static string En(string colonne, string? debut, string? fin) =>
+    internal static string FiltrePeriode(string colonne, string? debut, string? fin) =>
         (debut == null ? "" : $" AND {colonne}>=$d1")
         + (fin == null ? "" : $" AND {colonne}<=$d2");
 
@@ -1844,10 +1844,10 @@ public static class Repository
     }
 
     /// <summary>
-    /// Vérifie identifiant + mot de passe. Retourne l'utilisateur et s'il faut
-    /// migrer le mot de passe vers le format haché.
+    /// Vérifie identifiant + mot de passe. Retourne l'utilisateur et s'il doit changer son mot
+    /// de passe, encore stocké en clair.
     /// </summary>
-    public static (Utilisateur? utilisateur, bool migrer) Authentifier(string identifiant, string motDePasse)
+    public static (Utilisateur? utilisateur, bool aChanger) Authentifier(string identifiant, string motDePasse)
     {
         using var conn = Database.GetConnection();
         conn.Open();
