@@ -25,7 +25,7 @@ public static class PdfGenerator
         // are empty, the result is an empty string and the address line is not drawn.
         var adresse = client == null ? null : string.Join(", ", new[] { client.Adresse, client.Ville }.Where(s => !string.IsNullOrWhiteSpace(s)));
         // Any other type, including avoir and ticket, uses the invoice wording.
-        var verbe = vente.Type switch { "devis" => "le présent devis", "bl" => "le présent bon de livraison", _ => "la présente facture" };
+        var designation = vente.Type switch { "devis" => "le présent devis", "bl" => "le présent bon de livraison", _ => "la présente facture" };
         return new DocumentPdfData
         {
             TitreDocument = LibelleTypeVente(vente.Type).ToUpperInvariant(),
@@ -33,7 +33,7 @@ public static class PdfGenerator
             TiersLabel = "CLIENT", TiersNom = client?.Nom ?? "Client de passage", TiersIce = client?.Ice, TiersAdresse = adresse,
             Lignes = vente.Lignes, AfficherRemise = true,
             TotalHt = vente.TotalHt, TotalTva = vente.TotalTva, TotalTtc = vente.TotalTtc, RemiseGlobale = vente.RemiseGlobale,
-            MontantEnLettresVerbe = verbe, Notes = vente.Notes
+            DesignationArrete = designation, Notes = vente.Notes
         };
     }
 
@@ -44,7 +44,7 @@ public static class PdfGenerator
     {
         var fournisseur = achat.FournisseurId is {} fid ? Repository.GetFournisseur(fid) : null;
         var adresse = fournisseur == null ? null : string.Join(", ", new[] { fournisseur.Adresse, fournisseur.Ville }.Where(s => !string.IsNullOrWhiteSpace(s)));
-        var verbe = achat.Type switch { "bc" => "le présent bon de commande", "br" => "le présent bon de réception", _ => "la présente facture d'achat" };
+        var designation = achat.Type switch { "bc" => "le présent bon de commande", "br" => "le présent bon de réception", _ => "la présente facture d'achat" };
         return new DocumentPdfData
         {
             TitreDocument = LibelleTypeAchat(achat.Type).ToUpperInvariant(),
@@ -52,7 +52,7 @@ public static class PdfGenerator
             TiersLabel = "FOURNISSEUR", TiersNom = fournisseur?.Nom ?? "—", TiersIce = fournisseur?.Ice, TiersAdresse = adresse,
             Lignes = achat.Lignes, AfficherRemise = false,
             TotalHt = achat.TotalHt, TotalTva = achat.TotalTva, TotalTtc = achat.TotalTtc, RemiseGlobale = 0,
-            MontantEnLettresVerbe = verbe, Notes = achat.Notes
+            DesignationArrete = designation, Notes = achat.Notes
         };
     }
 
@@ -264,7 +264,7 @@ public static class PdfGenerator
 
             y += 14;
             gfx.DrawString(
-                $"Arrêté {data.MontantEnLettresVerbe} à la somme de : {MontantEnLettres.Convertir(data.TotalTtc)}.",
+                $"Arrêté {data.DesignationArrete} à la somme de : {MontantEnLettres.Convertir(data.TotalTtc)}.",
                 fontTexte, noir,
                 new XRect(Marge, y, largeurUtile, 30),
                 XStringFormats.TopLeft);
@@ -278,7 +278,7 @@ public static class PdfGenerator
             }
 
             // Every page is A4, so the first page's height is valid for the footer of every page.
-            double hauteurPage = document!.Pages[0].Height.Point;
+            double hauteurPage = document.Pages[0].Height.Point;
             // Footers are drawn only after the body is finished, because the "Page x sur n" count
             // is not known until the last page exists. This is why every page's XGraphics is kept
             // open in pages until here.
@@ -317,7 +317,7 @@ public static class PdfGenerator
         }
         finally
         {
-            document?.Dispose();
+            document.Dispose();
         }
     }
 
@@ -372,28 +372,28 @@ public static class PdfGenerator
 
     private static IEnumerable<string> LignesSociete(Societe s)
     {
-        var lignes = new List<string>();
-        if (!string.IsNullOrWhiteSpace(s.Ice)) lignes.Add("ICE: " + s.Ice);
-        if (!string.IsNullOrWhiteSpace(s.IfFiscal)) lignes.Add("IF: " + s.IfFiscal);
-        if (!string.IsNullOrWhiteSpace(s.Rc)) lignes.Add("RC: " + s.Rc + (string.IsNullOrWhiteSpace(s.RcVille) ? "" : " " + s.RcVille));
-        // Identifiers are combined into at most four lines, and an empty group adds no line. The
+        var identifiants = new List<string>();
+        if (!string.IsNullOrWhiteSpace(s.Ice)) identifiants.Add("ICE: " + s.Ice);
+        if (!string.IsNullOrWhiteSpace(s.IfFiscal)) identifiants.Add("IF: " + s.IfFiscal);
+        if (!string.IsNullOrWhiteSpace(s.Rc)) identifiants.Add("RC: " + s.Rc + (string.IsNullOrWhiteSpace(s.RcVille) ? "" : " " + s.RcVille));
+        // The company details give at most four lines, and an empty group adds no line. The
         // identity block moves down 11 points for each line.
-        if (lignes.Count > 0) yield return string.Join("   ", lignes);
+        if (identifiants.Count > 0) yield return string.Join("   ", identifiants);
 
-        var lignes2 = new List<string>();
-        if (!string.IsNullOrWhiteSpace(s.Patente)) lignes2.Add("Patente: " + s.Patente);
-        if (!string.IsNullOrWhiteSpace(s.Cnss)) lignes2.Add("CNSS: " + s.Cnss);
+        var mentions = new List<string>();
+        if (!string.IsNullOrWhiteSpace(s.Patente)) mentions.Add("Patente: " + s.Patente);
+        if (!string.IsNullOrWhiteSpace(s.Cnss)) mentions.Add("CNSS: " + s.Cnss);
         // The capital is shown only when it is set and greater than zero.
-        if (s.Capital is {} cap && cap > 0) lignes2.Add($"Capital: {cap:N0} MAD");
-        if (lignes2.Count > 0) yield return string.Join("   ", lignes2);
+        if (s.Capital is {} cap && cap > 0) mentions.Add($"Capital: {cap:N0} MAD");
+        if (mentions.Count > 0) yield return string.Join("   ", mentions);
 
         var adresse = string.Join(", ", new[] { s.Adresse, s.Ville }.Where(x => !string.IsNullOrWhiteSpace(x)));
         if (!string.IsNullOrWhiteSpace(adresse)) yield return adresse;
 
-        var lignes3 = new List<string>();
-        if (!string.IsNullOrWhiteSpace(s.Telephone)) lignes3.Add("Tél: " + s.Telephone);
-        if (!string.IsNullOrWhiteSpace(s.Email)) lignes3.Add(s.Email!);
-        if (lignes3.Count > 0) yield return string.Join("   ", lignes3);
+        var contacts = new List<string>();
+        if (!string.IsNullOrWhiteSpace(s.Telephone)) contacts.Add("Tél: " + s.Telephone);
+        if (!string.IsNullOrWhiteSpace(s.Email)) contacts.Add(s.Email!);
+        if (contacts.Count > 0) yield return string.Join("   ", contacts);
     }
 
     /// <summary>Les données d'un document à mettre en page : issu d'une vente ou d'un achat.</summary>
@@ -413,8 +413,8 @@ public static class PdfGenerator
         public decimal TotalTva { get; init; }
         public decimal TotalTtc { get; init; }
         public decimal RemiseGlobale { get; init; }
-        /// <summary>Verbe de l'arrêté du montant (« le présent devis », « la présente facture », etc.).</summary>
-        public required string MontantEnLettresVerbe { get; init; }
+        /// <summary>Désignation du document dans l'arrêté du montant (« le présent devis », « la présente facture », etc.).</summary>
+        public required string DesignationArrete { get; init; }
         public string? Notes { get; init; }
 
         /// <summary>Récap TVA par taux, ventilé après application de la remise globale.</summary>

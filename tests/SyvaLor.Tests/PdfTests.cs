@@ -45,7 +45,7 @@ public class PdfTests : Base
 
         var data = PdfGenerator.PreparerAchat(achat);
         Assert.Equal(("BON DE COMMANDE", "—", 600m, "le présent bon de commande"),
-            (data.TitreDocument, data.TiersNom!, data.TotalTtc, data.MontantEnLettresVerbe));
+            (data.TitreDocument, data.TiersNom!, data.TotalTtc, data.DesignationArrete));
 
         string chemin = Path.Combine(Path.GetTempPath(), achat.Numero + ".pdf");
         PdfGenerator.GenererDocumentAchat(achat, chemin);

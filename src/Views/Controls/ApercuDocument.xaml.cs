@@ -72,7 +72,7 @@ public partial class ApercuDocument : UserControl
 
         // Totaux.
         TvaListe.ItemsSource = data.RecapTva()
-            .Select(t => Langue.T("M_RecapTva", t.Item1.ToString("N0", CultureInfo.InvariantCulture), N(t.Item2), N(t.Item3)))
+            .Select(t => Langue.T("M_RecapTva", t.taux.ToString("N0", CultureInfo.InvariantCulture), N(t.htBase), N(t.tvaBase)))
             .ToList();
         TotalHtBlock.Text = N(data.TotalHt) + " MAD";
         TotalTvaBlock.Text = N(data.TotalTva) + " MAD";
@@ -85,7 +85,7 @@ public partial class ApercuDocument : UserControl
         // The amount in words is built from the final total including tax, so it always matches
         // the bold total above it.
         LettresBlock.Text = Langue.T("M_ArreteALaSomme",
-            data.MontantEnLettresVerbe, MontantEnLettres.Convertir(data.TotalTtc));
+            data.DesignationArrete, MontantEnLettres.Convertir(data.TotalTtc));
 
         NotesBlock.Text = data.Notes ?? "";
         NotesBlock.Visibility = string.IsNullOrWhiteSpace(data.Notes)
