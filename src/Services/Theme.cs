@@ -12,7 +12,7 @@ public static class Theme
     /// Each key must match a XAML file under Themes; the other two values are text keys for the
     /// name and description.
     /// </summary>
-    public static readonly (string Cle, string LibelleCle, string EssaiCle)[] Disponibles =
+    public static readonly (string Cle, string LibelleCle, string DescriptionCle)[] Disponibles =
     {
         ("BleuNuit", "M_ThemeBleuNuit", "M_ThemeBleuNuitDesc"),
         ("Ardoise", "M_ThemeArdoise", "M_ThemeArdoiseDesc"),
@@ -57,7 +57,7 @@ public static class Theme
         if (Convertir(accentHex) is { } accent)
         {
             dictionnaire["BrushBright"] = Fige(accent);
-            // The darker brush is 75% of each channel, e.g. #2196F3 gives #1970B6.
+            // The darker brush is 75% of each channel, e.g. #2196F3 gives #1870B6.
             dictionnaire["BrushBlue"] = Fige(Assombrir(accent, 0.75));
         }
         

@@ -126,7 +126,7 @@ public static class TicketEscPos
         void Taille(byte n) => Octets(GS, 0x21, n);
         void Inverse(bool actif) => Octets(GS, 0x42, (byte)(actif ? 1 : 0));
         void Ligne() => Texte(new string('-', largeur));
-        void BarreHautEpaisse() => Texte(new string('=', largeur));
+        void LigneDouble() => Texte(new string('=', largeur));
         void Entete(string titre)
         {
             string libelle = " " + titre.ToUpperInvariant() + " ";
@@ -227,7 +227,7 @@ public static class TicketEscPos
                 Texte(Deux("N° pièce", paiement.NumeroPiece!, largeur));
         }
 
-        BarreHautEpaisse();
+        LigneDouble();
 
         Align(1);
         if (!string.IsNullOrWhiteSpace(r.PiedDePage))
@@ -241,7 +241,7 @@ public static class TicketEscPos
                 new[] { societe.Telephone, societe.Email }.Where(x => !string.IsNullOrWhiteSpace(x))), largeur));
         Texte();
         // Prints the application version and publisher on the last text line.
-        Texte(Tronquer($"SyvaLor v{InfosApplication.Version} - TalnoVio SARL", largeur));
+        Texte(Tronquer($"SyvaLor v{InfosApplication.Version} - {InfosApplication.Editeur}", largeur));
 
         // Feeds 4 lines so the last text passes the cutter before the cut command.
         Octets(ESC, 0x64, 0x04);
@@ -257,10 +257,8 @@ public static class TicketEscPos
     {
         if (!string.IsNullOrWhiteSpace(s.Adresse)) yield return s.Adresse!;
         if (!string.IsNullOrWhiteSpace(s.Ville)) yield return s.Ville!;
-        var legales = new List<string>();
-        if (!string.IsNullOrWhiteSpace(s.Ice)) legales.Add("ICE : " + s.Ice);
-        if (!string.IsNullOrWhiteSpace(s.IfFiscal)) legales.Add("IF : " + s.IfFiscal);
-        foreach (string l in legales) yield return l;
+        if (!string.IsNullOrWhiteSpace(s.Ice)) yield return "ICE : " + s.Ice;
+        if (!string.IsNullOrWhiteSpace(s.IfFiscal)) yield return "IF : " + s.IfFiscal;
     }
 
     /// <summary>

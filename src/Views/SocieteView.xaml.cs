@@ -33,7 +33,7 @@ public partial class SocieteView : UserControl
         LanguesBar.ItemsSource = Langue.Disponibles
             .Select(l => new { l.Cle, Libelle = Langue.T(l.LibelleCle), l.Drapeau }).ToList();
         ThemesBar.ItemsSource = Theme.Disponibles
-            .Select(t => new { t.Cle, Libelle = Langue.T(t.LibelleCle), Essai = Langue.T(t.EssaiCle) }).ToList();
+            .Select(t => new { t.Cle, Libelle = Langue.T(t.LibelleCle), Description = Langue.T(t.DescriptionCle) }).ToList();
         AccentsBar.ItemsSource = Theme.AccentsProposes
             .Select(a => new
             {
