@@ -170,7 +170,7 @@ public partial class SocieteView : UserControl
     {
         AProposProduitBlock.Text = "SyvaLor";
         AProposVersionBlock.Text = "v" + InfosApplication.Version;
-        AProposEditeurBlock.Text = "TalnoVio SARL";
+        AProposEditeurBlock.Text = InfosApplication.Editeur;
         EmailContactBtn.Content = "✉ " + InfosApplication.EmailAffichage;
         TelephoneBtn.Content = "📞 " + InfosApplication.TelephoneAffichage;
     }
@@ -193,8 +193,8 @@ public partial class SocieteView : UserControl
         LargeurCombo.ItemsSource = Largeurs;   // relit la langue a chaque passage
         var reglages = TicketEscPos.Reglages.Charger();
         RemplirImprimantes(reglages.Imprimante);
-        // A stored width of 32 characters maps to the 58 mm option; any other value falls back to
-        // 80 mm.
+        // A loaded width of 32 characters (stored as "58") maps to the 58 mm option; any other
+        // value falls back to 80 mm.
         LargeurCombo.SelectedItem = Largeurs.First(l => l.Code == (reglages.Largeur == 32 ? "58" : "80"));
         PiedTicketBox.Text = reglages.PiedDePage;
         TiroirCheck.IsChecked = reglages.OuvrirTiroir;
@@ -223,14 +223,14 @@ public partial class SocieteView : UserControl
 
     private void EnregistrerImprimante_Click(object sender, RoutedEventArgs e)
     {
-        Repository.SetParametre("ticket_imprimante", ImprimanteCombo.SelectedItem as string);
+        Repository.SetParametre(TicketEscPos.CleImprimante, ImprimanteCombo.SelectedItem as string);
         // Width is stored as its millimetre code, not as the character count used by
         // ReglagesSaisis.
-        Repository.SetParametre("ticket_largeur", (LargeurCombo.SelectedItem as OptionLargeur)?.Code ?? "80");
-        Repository.SetParametre("ticket_tiroir", TiroirCheck.IsChecked == true ? "1" : "0");
-        Repository.SetParametre("ticket_auto", AutoCheck.IsChecked == true ? "1" : "0");
-        Repository.SetParametre("ticket_accents", AccentsCheck.IsChecked == true ? "1" : "0");
-        Repository.SetParametre("ticket_pied", PiedTicketBox.Text.Trim());
+        Repository.SetParametre(TicketEscPos.CleLargeur, (LargeurCombo.SelectedItem as OptionLargeur)?.Code ?? "80");
+        Repository.SetParametre(TicketEscPos.CleTiroir, TiroirCheck.IsChecked == true ? "1" : "0");
+        Repository.SetParametre(TicketEscPos.CleAuto, AutoCheck.IsChecked == true ? "1" : "0");
+        Repository.SetParametre(TicketEscPos.CleAccents, AccentsCheck.IsChecked == true ? "1" : "0");
+        Repository.SetParametre(TicketEscPos.ClePied, PiedTicketBox.Text.Trim());
         MessageBox.Show(Langue.T("M_ReglagesEnregistres"), Langue.T("M_TitreImprimante"),
             MessageBoxButton.OK, MessageBoxImage.Information);
     }
@@ -336,8 +336,8 @@ public partial class SocieteView : UserControl
         if (dialogue.ShowDialog() != true) return;
         try
         {
-            // The chosen file is copied by ImagesProduits and the returned path is kept, not the
-            // path picked in the dialog; a failure leaves the previous logo in place.
+            // The chosen file is copied by ImagesProduits and the returned file name is kept, not
+            // the path picked in the dialog; a failure leaves the previous logo in place.
             _logoPath = ImagesProduits.Enregistrer(dialogue.FileName);
             AfficherLogo();
         }
@@ -419,26 +419,26 @@ public partial class SocieteView : UserControl
     /// </summary>
     private static string Vide(string s) => string.IsNullOrWhiteSpace(s) ? null : s;
 
-    // === SAUVEGARDE / RESTAURATION (DESKTOP : traçabilité) ===
+    // === SAUVEGARDE / RESTAURATION ===
     private void Sauvegarder_Click(object sender, RoutedEventArgs e)
     {
         var dialogue = new Microsoft.Win32.SaveFileDialog
         {
             FileName = Services.Sauvegarde.NomFichierPropose(),
-            Filter = "Sauvegarde Dallelin (*.dallelinbackup)|*.dallelinbackup",
-            DefaultExt = ".dallelinbackup"
+            Filter = Services.Sauvegarde.FiltreFichiers,
+            DefaultExt = Services.Sauvegarde.Extension
         };
         if (dialogue.ShowDialog() != true) return;
         try
         {
-            int tables = Services.Sauvegarde.Creer(dialogue.FileName);
+            int images = Services.Sauvegarde.Creer(dialogue.FileName);
             // Size is shown in kilobytes with no decimals, e.g. 153600 bytes gives 150.
             double tailleKo = new System.IO.FileInfo(dialogue.FileName).Length / 1024.0;
             SauvegardeInfoBlock.Text = Langue.T("M_SauvegardeInfo",
                 DateTime.Now.ToString("dd/MM/yyyy HH:mm"),
-                tailleKo.ToString("N0"), tables);
+                tailleKo.ToString("N0"), images);
             MessageBox.Show(Langue.T("M_SauvegardeCreee", dialogue.FileName,
-                    tailleKo.ToString("N0"), tables),
+                    tailleKo.ToString("N0"), images),
                 Langue.T("M_TitreSauvegarde"), MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
@@ -452,7 +452,7 @@ public partial class SocieteView : UserControl
     {
         var dialogue = new Microsoft.Win32.OpenFileDialog
         {
-            Filter = "Sauvegarde Dallelin (*.dallelinbackup)|*.dallelinbackup",
+            Filter = Services.Sauvegarde.FiltreFichiers,
             CheckFileExists = true
         };
         if (dialogue.ShowDialog() != true) return;
@@ -464,7 +464,7 @@ public partial class SocieteView : UserControl
             // Sauvegarde de sécurité automatique avant de remplacer la base courante.
             string secours = System.IO.Path.Combine(
                 System.IO.Path.GetDirectoryName(Database.DbPath),
-                $"avant-restauration-{DateTime.Now:yyyy-MM-dd-HHmm}.dallelinbackup");
+                $"avant-restauration-{DateTime.Now:yyyy-MM-dd-HHmm}{Services.Sauvegarde.Extension}");
             // If the safety backup fails, the exception skips the restore, so the current database
             // is never replaced without a copy.
             Services.Sauvegarde.Creer(secours);
