@@ -301,8 +301,6 @@ public partial class PosView : UserControl
 
     private void RecalculerTotaux()
     {
-        // Each total is rounded on its own. For example, two lines whose VAT amounts sum to 0.125
-        // show 0.13, so the displayed HT plus VAT can differ from the displayed TTC by a cent.
         TotalHtBlock.Text = Math.Round(_panier.Sum(l => l.TotalHt), 2).ToString("N2", CultureInfo.InvariantCulture);
         TotalTvaBlock.Text = Math.Round(_panier.Sum(l => l.TotalTva), 2).ToString("N2", CultureInfo.InvariantCulture);
         TotalTtcBlock.Text = TotalTtc.ToString("N2", CultureInfo.InvariantCulture);

@@ -17,8 +17,8 @@ public partial class ProduitPickerWindow : Window
     {
         InitializeComponent();
         Recherche.Text = recherche ?? "";
-        // Loading waits for Loaded so the initial search term is applied once; setting
-        // Recherche.Text in the constructor fires TextChanged before that.
+        // Loaded also fills the list when the initial search term is empty, as setting an empty
+        // Recherche.Text fires no TextChanged.
         Loaded += (_, _) =>
         {
             Charger(Recherche.Text);

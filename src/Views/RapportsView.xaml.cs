@@ -112,8 +112,8 @@ namespace SyvaLor.Views
             CaisseModesListe.ItemsSource = rapport.CaisseParMode
                 .Select(m => new
                 {
-                    Mode = ModesPaiement.Libelle(m.Item1),
-                    Montant = $"{m.Item2:N2} MAD"
+                    Mode = ModesPaiement.Libelle(m.Mode),
+                    Montant = $"{m.Cumul:N2} MAD"
                 });
             TopProduitsCaisseListe.ItemsSource = rapport.TopProduitsCaisse
                 .Select(t => new

@@ -44,7 +44,7 @@ namespace SyvaLor.Views
             Title = TitreBlock.Text;
             ModeCombo.ItemsSource = ModesDisponibles;
             ModeCombo.SelectedItem = ModesDisponibles[0];
-            DatePicker.SelectedDate = DateTime.Today;
+            DatePaiementPicker.SelectedDate = DateTime.Today;
             Rafraichir();
             PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) Close(); };
         }
@@ -150,7 +150,7 @@ namespace SyvaLor.Views
                 {
                     Mode = (ModeCombo.SelectedItem as Libelles.Option)?.Code ?? "espèces",
                     Montant = montant,
-                    DatePaiement = DatePicker.SelectedDate?.ToString("yyyy-MM-dd") ?? DateTime.Today.ToString("yyyy-MM-dd"),
+                    DatePaiement = DatePaiementPicker.SelectedDate?.ToString("yyyy-MM-dd") ?? DateTime.Today.ToString("yyyy-MM-dd"),
                     NumeroPiece = detail ? Vide(PieceBox.Text) : null,
                     Banque = detail ? Vide(BanqueBox.Text) : null,
                     DateEcheance = detail ? EcheancePicker.SelectedDate?.ToString("yyyy-MM-dd") : null

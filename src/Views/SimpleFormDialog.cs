@@ -41,8 +41,7 @@ public class SimpleFormDialog : Window
         var boutons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 20, 0, 0) };
         var annuler = new Button { Content = "Annuler", Style = (Style)Application.Current.Resources["BtnSecondary"], Margin = new Thickness(0, 0, 10, 0) };
         var ok = new Button { Content = "Enregistrer", Style = (Style)Application.Current.Resources["BtnPrimary"] };
-        // In a window opened with ShowDialog, setting DialogResult already closes it. Close() is
-        // what closes it when it was shown with Show().
+        // In a window opened with ShowDialog, setting DialogResult already closes it.
         annuler.Click += (_, _) => { DialogResult = false; Close(); };
         ok.Click += (_, _) => { DialogResult = true; Close(); };
         boutons.Children.Add(annuler); boutons.Children.Add(ok);

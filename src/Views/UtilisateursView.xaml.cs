@@ -15,7 +15,7 @@ public partial class UtilisateursView : UserControl
 
     private void Charger()
     {
-        // Passes true so the list is reloaded in full after each successful save.
+        // true : les comptes désactivés sont listés aussi, pour pouvoir les réactiver.
         Grid.ItemsSource = Repository.ListUtilisateurs(true);
     }
 

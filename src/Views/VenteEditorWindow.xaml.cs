@@ -15,7 +15,7 @@ using SyvaLor.Services;
 namespace SyvaLor.Views;
 
 /// <summary>
-/// Editeur d'un document de vente (devis, facture, avoir, BL, reglement).
+/// Editeur d'un document de vente (devis, facture, avoir, BL, ticket).
 /// </summary>
 public partial class VenteEditorWindow : Window
 {
@@ -69,7 +69,7 @@ public partial class VenteEditorWindow : Window
                                     && _vente.Type is "devis" or "facture" or "bl"
             ? Visibility.Visible : Visibility.Collapsed;
         OrigineBlock.Text = _vente.DocumentOrigineId is int orig
-            ? Langue.T("M_TransformeDepuis", _vente.DocumentOrigineId) : "";
+            ? Langue.T("M_TransformeDepuis", orig) : "";
 
         InitialiserClientCombo();
 
@@ -266,9 +266,9 @@ public partial class VenteEditorWindow : Window
         try
         {
             // Regenere depuis la base pour reprendre les totaux persistes.
-            var frais = Repository.GetVente(_vente.Id)
+            var complet = Repository.GetVente(_vente.Id)
                         ?? throw new InvalidOperationException("Document introuvable.");
-            PdfGenerator.GenererDocumentVente(frais, dlg.FileName);
+            PdfGenerator.GenererDocumentVente(complet, dlg.FileName);
             // UseShellExecute opens the file with whatever program is associated with .pdf.
             System.Diagnostics.Process.Start(
                 new System.Diagnostics.ProcessStartInfo(dlg.FileName) { UseShellExecute = true });

@@ -10,11 +10,11 @@ public static class PaletteGraphique
 {
     private static readonly Color[] Secondaires =
     {
-        Color.FromRgb(0x22, 0xC5, 0x5E), // BrushGreen
-        Color.FromRgb(0xF5, 0x9E, 0x0B), // BrushAmber
-        Color.FromRgb(0xA7, 0x8B, 0xFA), // BrushPurple
-        Color.FromRgb(0xEF, 0x44, 0x44), // BrushRed
-        Color.FromRgb(0x14, 0xB8, 0xA6), // BrushTeal
+        Color.FromRgb(0x22, 0xC5, 0x5E), // vert
+        Color.FromRgb(0xF5, 0x9E, 0x0B), // ambre
+        Color.FromRgb(0xA7, 0x8B, 0xFA), // violet
+        Color.FromRgb(0xEF, 0x44, 0x44), // rouge
+        Color.FromRgb(0x14, 0xB8, 0xA6), // sarcelle
     };
 
     /// <summary>Couleur d'une série : la principale d'abord, puis la gamme.</summary>
